@@ -1,0 +1,5 @@
+using System.Windows;
+using System.Windows.Controls;
+public static class LauncherExtensions {
+ public static void LetterSpacing(this TextBlock tb){}
+}
