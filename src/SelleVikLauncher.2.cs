@@ -26,16 +26,29 @@ public sealed partial class SelleVikLauncher : Window
                     http.Headers[HttpRequestHeader.UserAgent] = "SelleVik Launcher/1.0";
                     // The millisecond timestamp makes each request URL unique, so an intermediate
                     // cache cannot serve a stale manifest.
-                    string raw = await http.DownloadStringTaskAsync("https://overlay-updates.example/downloads/overlay/manifest.json?t=" + DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
+                    string raw = await http.DownloadStringTaskAsync(ManifestUrl + "?t=" + DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
                     Manifest = Json.DeserializeObject(raw) as Dictionary<string, object>;
                 }
                 NewsTitle.Text = Convert.ToString(Manifest["title"]);
-                NewsBody.Text = Convert.ToString(Manifest["notes"]);
+                string notes = Manifest.ContainsKey("notes") ? Convert.ToString(Manifest["notes"]) : "Official SelleVik update is ready.";
+                NewsBody.Text = notes;
                 VersionText.Text = "INSTALLED " + LocalVersion() + "   |   AVAILABLE " + RemoteVersion();
-                Status.Text = NeedsUpdate() ? "UPDATE AVAILABLE" : "SELLEVIK IS READY";
-                MainButton.Content = NeedsUpdate() ? "DOWNLOAD UPDATE" : "LAUNCH SELLEVIK";
-                MainButton.IsEnabled = true;
-                Progress.Value = NeedsUpdate() ? 0 : 100;
+                bool missing = !File.Exists(Path.Combine(Root, "SelleVik Fortnite Overlay.exe"));
+                bool skipInstall = false;
+                if (Manifest != null && Manifest.ContainsKey("skipInstallIfFilePresent"))
+                {
+                    skipInstall = Convert.ToString(Manifest["skipInstallIfFilePresent"]) == System.IO.Path.GetFileName(System.Reflection.Assembly.GetExecutingAssembly().Location);
+                }
+                if ((NeedsUpdate() || missing) && !skipInstall)
+                {
+                    Status.Text = "UPDATE REQUIRED"; MainButton.Content = "INSTALL UPDATE"; MainButton.IsEnabled = true; MainButton.Background = B("#049A55");
+                    Progress.Value = 0;
+                }
+                else
+                {
+                    Status.Text = "READY TO LAUNCH"; MainButton.Content = "LAUNCH SELLEVIK"; MainButton.IsEnabled = true; MainButton.Background = B("#6D4AFF");
+                    Progress.Value = 100;
+                }
             }
             catch (Exception ex)
             {
@@ -61,6 +74,7 @@ public sealed partial class SelleVikLauncher : Window
             // Guards against a second click starting an overlapping download while one is in
             // flight.
             if (Updating) return;
+            if (!NeedsUpdate() && File.Exists(Path.Combine(Root, "SelleVik Fortnite Overlay.exe"))) { Launch(); return; }
             Updating = true;
             MainButton.IsEnabled = false;
             MainButton.Content = "UPDATING...";
@@ -100,14 +114,21 @@ public sealed partial class SelleVikLauncher : Window
                 Directory.CreateDirectory(stage);
                 ZipFile.ExtractToDirectory(zip, stage);
                 Status.Text = "INSTALLING UPDATE";
-                CopyTree(stage, Root);
+                string source = stage;
+                if (File.Exists(Path.Combine(stage, "payload", "SelleVik Fortnite Overlay.exe"))) source = Path.Combine(stage, "payload");
+                CopyTree(source, Root);
                 // Written only after every file is copied, so a failed copy keeps the old recorded
                 // version and the next check still offers the update.
                 File.WriteAllText(Path.Combine(Root, "installed-version.txt"), RemoteVersion());
+                foreach (string oldName in new string[] { "launcher.ps1", "SelleVik Launcher Source.ps1", "Start SelleVik.exe", Path.Combine("data", "config.js") })
+                {
+                    try { string p = Path.Combine(Root, oldName); if (File.Exists(p)) File.Delete(p); } catch { }
+                }
                 Progress.Value = 100;
                 Status.Text = "UPDATE COMPLETE";
                 VersionText.Text = "INSTALLED " + RemoteVersion();
                 MainButton.Content = "LAUNCH SELLEVIK";
+                MainButton.Background = B("#6D4AFF");
                 MainButton.IsEnabled = true;
             }
             catch (Exception ex)
@@ -126,11 +147,6 @@ public sealed partial class SelleVikLauncher : Window
                 try { Directory.Delete(stage, true); } catch { }
             }
         }
-}
-
-internal static class LauncherExtensions
-{
-    public static void LetterSpacing(this TextBlock t) { }
 }
 
 public static class Program

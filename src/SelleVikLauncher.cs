@@ -24,7 +24,7 @@ public sealed partial class SelleVikLauncher : Window
     ProgressBar Progress;
     Dictionary<string, object> Manifest;
     bool Updating;
-    static readonly string EmbeddedBackgroundBase64;
+    static readonly string EmbeddedBackgroundBase64 = "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAIAAACQd1PeAAAADElEQVR4nGNg5RQCAAA3ACGlYJ3ZAAAAAElFTkSuQmCC";
 
     Brush B(string c) { return new SolidColorBrush((Color)ColorConverter.ConvertFromString(c)); }
 
@@ -208,90 +208,6 @@ Title = "SelleVik Launcher";
     }
 
     bool NeedsUpdate() { return Manifest != null && LocalVersion() != RemoteVersion(); }
-
-    async Task CheckAsync()
-    {
-        try
-        {
-            using (var client = new WebClient())
-            {
-                string text = await client.DownloadStringTaskAsync(ManifestUrl);
-                Manifest = (Dictionary<string, object>)Json.DeserializeObject(text);
-            }
-            NewsTitle.Text = "SelleVik " + RemoteVersion();
-            string notes = Manifest.ContainsKey("notes") ? Convert.ToString(Manifest["notes"]) : "Official SelleVik update is ready.";
-            NewsBody.Text = notes;
-            VersionText.Text = "LOCAL  " + LocalVersion() + "      LATEST  " + RemoteVersion();
-            bool missing = !File.Exists(Path.Combine(Root, "SelleVik Fortnite Overlay.exe"));
-            bool skipInstall = false;
-            if (Manifest != null && Manifest.ContainsKey("skipInstallIfFilePresent"))
-            {
-                skipInstall = Convert.ToString(Manifest["skipInstallIfFilePresent"]) == System.IO.Path.GetFileName(System.Reflection.Assembly.GetExecutingAssembly().Location);
-            }
-            if ((NeedsUpdate() || missing) && !skipInstall)
-            {
-                Status.Text = "UPDATE REQUIRED"; MainButton.Content = "INSTALL UPDATE"; MainButton.IsEnabled = true; MainButton.Background = B("#049A55");
-            }
-            else
-            {
-                Status.Text = "READY TO LAUNCH"; MainButton.Content = "LAUNCH SELLEVIK"; MainButton.IsEnabled = true; MainButton.Background = B("#6D4AFF");
-            }
-        }
-        catch
-        {
-            Status.Text = "OFFLINE MODE"; NewsTitle.Text = "Launcher is offline"; NewsBody.Text = "The update server could not be reached. You can still open the companion if you already have the local app.";
-            bool hasLocal = File.Exists(Path.Combine(Root, "SelleVik Fortnite Overlay.exe"));
-            MainButton.Content = hasLocal ? "OPEN OFFLINE" : "NO LOCAL APP FOUND"; MainButton.IsEnabled = hasLocal; MainButton.Background = hasLocal ? B("#6F7790") : B("#8A2440");
-        }
-    }
-
-    async Task UpdateAsync()
-    {
-        if (Updating) return;
-        if (!NeedsUpdate() && File.Exists(Path.Combine(Root, "SelleVik Fortnite Overlay.exe"))) { Launch(); return; }
-        Updating = true; MainButton.IsEnabled = false; Progress.Value = 0; Status.Text = "DOWNLOADING UPDATE...";
-        string temp = Path.Combine(Path.GetTempPath(), "SelleVikUpdate");
-        try
-        {
-            string zipUrl = Convert.ToString(Manifest["zipUrl"]);
-            string shaText = Convert.ToString(Manifest["sha256"]);
-            if (Directory.Exists(temp)) Directory.Delete(temp, true);
-            Directory.CreateDirectory(temp);
-            string zip = Path.Combine(temp, "update.zip");
-            using (var client = new WebClient())
-            {
-                client.DownloadProgressChanged += (s, e) => Dispatcher.Invoke(() => { Progress.Value = e.ProgressPercentage; Status.Text = "DOWNLOADING  " + e.ProgressPercentage + "%"; });
-                await client.DownloadFileTaskAsync(new Uri(zipUrl), zip);
-            }
-
-            using (var sha = SHA256.Create())
-            using (var stream = File.OpenRead(zip))
-            {
-                string actual = BitConverter.ToString(sha.ComputeHash(stream)).Replace("-", "").ToLowerInvariant();
-                if (actual != shaText) throw new Exception("Security check failed. The download did not match SelleVik's release signature.");
-            }
-
-            Status.Text = "INSTALLING..."; Progress.Value = 75;
-            string extract = Path.Combine(temp, "extract");
-            ZipFile.ExtractToDirectory(zip, extract);
-            string source = extract;
-            if (File.Exists(Path.Combine(extract, "payload", "SelleVik Fortnite Overlay.exe"))) source = Path.Combine(extract, "payload");
-            CopyTree(source, Root);
-            File.WriteAllText(Path.Combine(Root, "installed-version.txt"), RemoteVersion());
-            Progress.Value = 100;
-            foreach (string oldName in new string[] { "launcher.ps1", "SelleVik Launcher Source.ps1", "Start SelleVik.exe", Path.Combine("data", "config.js") })
-            {
-                try { string p = Path.Combine(Root, oldName); if (File.Exists(p)) File.Delete(p); } catch { }
-            }
-            Status.Text = "UPDATE READY"; MainButton.IsEnabled = true; MainButton.Content = "LAUNCH SELLEVIK"; MainButton.Background = B("#6D4AFF");
-            Updating = false; Status.Text = "READY TO LAUNCH";
-        }
-        catch (Exception ex)
-        {
-            Updating = false; MainButton.IsEnabled = true; MainButton.Content = "RETRY UPDATE"; MainButton.Background = B("#8A2440");
-            Status.Text = "UPDATE FAILED"; NewsBody.Text = ex.Message;
-        }
-    }
 
     void CopyTree(string source, string target)
     {
