@@ -40,20 +40,20 @@ public sealed partial class SelleVikLauncher : Window
     public SelleVikLauncher()
     {
         Root = AppDomain.CurrentDomain.BaseDirectory;
-Title = "SelleVik Launcher";
-    // This makes it grow on larger displays and shrink on smaller displays,
-    // while keeping the original artwork and buttons in place.
-    Rect work = SystemParameters.WorkArea;
-    double displayScale = Math.Min(work.Width / 1920.0, work.Height / 1080.0);
-    displayScale = Math.Max(0.65, Math.Min(1.50, displayScale));
-    displayScale = Math.Min(displayScale, Math.Min((work.Width * 0.92) / 920.0, (work.Height * 0.90) / 560.0));
+        Title = "SelleVik Launcher";
+        // This makes it grow on larger displays and shrink on smaller displays,
+        // while keeping the original artwork and buttons in place.
+        Rect work = SystemParameters.WorkArea;
+        double displayScale = Math.Min(work.Width / 1920.0, work.Height / 1080.0);
+        displayScale = Math.Max(0.65, Math.Min(1.50, displayScale));
+        displayScale = Math.Min(displayScale, Math.Min((work.Width * 0.92) / 920.0, (work.Height * 0.90) / 560.0));
 
-    // Launcher stays the same style/position, scaled as one complete picture.
-    Width = 920 * displayScale;
-    Height = 560 * displayScale;
-    WindowStyle = WindowStyle.None; ResizeMode = ResizeMode.NoResize;
-    Background = B("#050912"); AllowsTransparency = false;
-    WindowStartupLocation = WindowStartupLocation.CenterScreen; ShowInTaskbar = true; Topmost = false;
+        // Launcher stays the same style/position, scaled as one complete picture.
+        Width = 920 * displayScale;
+        Height = 560 * displayScale;
+        WindowStyle = WindowStyle.None; ResizeMode = ResizeMode.NoResize;
+        Background = B("#050912"); AllowsTransparency = false;
+        WindowStartupLocation = WindowStartupLocation.CenterScreen; ShowInTaskbar = true; Topmost = false;
 
         Content = new Viewbox
         {
