@@ -30,8 +30,7 @@ public sealed partial class SelleVikLauncher : Window
                     Manifest = Json.DeserializeObject(raw) as Dictionary<string, object>;
                 }
                 NewsTitle.Text = Convert.ToString(Manifest["title"]);
-                string notes = Manifest.ContainsKey("notes") ? Convert.ToString(Manifest["notes"]) : "Official SelleVik update is ready.";
-                NewsBody.Text = notes;
+                NewsBody.Text = Manifest.ContainsKey("notes") ? Convert.ToString(Manifest["notes"]) : "Official SelleVik update is ready.";
                 VersionText.Text = "INSTALLED " + LocalVersion() + "   |   AVAILABLE " + RemoteVersion();
                 bool missing = !File.Exists(Path.Combine(Root, "SelleVik Fortnite Overlay.exe"));
                 bool skipInstall = false;
